@@ -108,8 +108,6 @@ namespace galrovo.processing
             jfifInfo.jpegMode = fastJpegMode_t.FASTVIDEO_JPEG_MODE_BASELINE;
             jfifInfo.bitsPerChannel = Handle_t.GetBitsPerChannelFromSurface(yuvSurfFormat);
 
-            width = 2560;
-            height = 1440;
             jfifInfo.width = (uint)width;
             jfifInfo.height = (uint)height;
             hImportFromHost = new fastImportFromHostHandle_t(yuvSurfFormat, jfifInfo.width, jfifInfo.height, out srcBuffer);
