@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Diagnostics;
+using System.IO;
 using System.Net.NetworkInformation;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -14,9 +15,9 @@ namespace galrovo
 
             // The bridge executable is resolved under ext relative to the current directory, so
             // launching from another working directory breaks the lookup.
-            process.StartInfo.FileName = Environment.CurrentDirectory + "\\ext\\adb";
+            process.StartInfo.FileName = Path.Combine(Environment.CurrentDirectory, "ext", "adb");
             process.StartInfo.Arguments = parameters;
-            process.StartInfo.WorkingDirectory = Environment.CurrentDirectory + "\\ext\\";
+            process.StartInfo.WorkingDirectory = Path.Combine(Environment.CurrentDirectory, "ext");
             process.StartInfo.CreateNoWindow = true;
             process.StartInfo.UseShellExecute = false;
             // Output is redirected, so the caller must read StandardOutput or the child can block

@@ -25,11 +25,11 @@ namespace galrovo.processing {
 
 		internal override void init() {
 			ffmpegProcess = new Process();
-			ffmpegProcess.StartInfo.FileName = "cmd.exe ";
+			ffmpegProcess.StartInfo.FileName = "cmd.exe";
 			// The "/k" keeps cmd.exe alive after ffmpeg exits, so Kill in endInternal targets the
 			// shell process.
-			ffmpegProcess.StartInfo.Arguments = "/k " + Environment.CurrentDirectory + "\\ext\\ffmpeg -i pipe:.bmp -vf scale=1280:720 -an -f mpegts -c:v libx264 tcp://192.168.0.8:7778"; 
-			ffmpegProcess.StartInfo.WorkingDirectory = Environment.CurrentDirectory + "\\ext\\";
+			ffmpegProcess.StartInfo.Arguments = "/k " + Path.Combine(Environment.CurrentDirectory, "ext", "ffmpeg") + " -i pipe:.bmp -vf scale=1280:720 -an -f mpegts -c:v libx264 tcp://" + settings.ipAddress + ":7778"; 
+			ffmpegProcess.StartInfo.WorkingDirectory = Path.Combine(Environment.CurrentDirectory, "ext");
 			ffmpegProcess.StartInfo.UseShellExecute = false;
 			// Stderr must be redirected and drained by writeConsole, otherwise a full stderr pipe
 			// can stall ffmpeg.
@@ -63,6 +63,7 @@ namespace galrovo.processing {
 		}
 
 		protected override void compressImage( Bitmap bitmap, Stream stream ) {
+			bmp = (Bitmap) bitmap.Clone();
 		}
 
 		/// <summary>
@@ -70,6 +71,10 @@ namespace galrovo.processing {
 		/// </summary>
 		protected void writeToProcess() {
 			while ( active ) {
+				if ( bmp != null ) {
+					bmp.Save( writer.BaseStream, ImageFormat.Bmp );
+					writer.Flush();
+				}
 				bmp = null;
 				System.Threading.Thread.Sleep( 16 );
 			}

@@ -79,11 +79,11 @@ namespace galrovo.processing
 
 
 				ffmpegProcess = new Process();
-				ffmpegProcess.StartInfo.FileName = "cmd.exe ";
+				ffmpegProcess.StartInfo.FileName = "cmd.exe";
                 // Every frame is intra-coded with no B-frames, lookahead or reference search,
                 // which keeps encoder latency low. The output is MPEG-TS on stdout.
-                ffmpegProcess.StartInfo.Arguments = "/k " + Environment.CurrentDirectory + "\\ext\\ffmpeg.exe -i pipe:.bmp -vcodec libx264 -pix_fmt yuv420p -intra -preset ultrafast -tune zerolatency -me_range 1 -me_method 0 -fflags nobuffer -rc-lookahead 0 -flags low_delay -direct-pred 0 -refs 0 -bf 0 -g 0 -an -threads 0 -thread_type frame -f mpegts -y -";
-                ffmpegProcess.StartInfo.WorkingDirectory = Environment.CurrentDirectory + "\\ext\\";
+                ffmpegProcess.StartInfo.Arguments = "/k " + Path.Combine(Environment.CurrentDirectory, "ext", "ffmpeg.exe") + " -i pipe:.bmp -vcodec libx264 -pix_fmt yuv420p -intra -preset ultrafast -tune zerolatency -me_range 1 -me_method 0 -fflags nobuffer -rc-lookahead 0 -flags low_delay -direct-pred 0 -refs 0 -bf 0 -g 0 -an -threads 0 -thread_type frame -f mpegts -y -";
+                ffmpegProcess.StartInfo.WorkingDirectory = Path.Combine(Environment.CurrentDirectory, "ext");
 
                 ffmpegProcess.StartInfo.UseShellExecute = false;
 				ffmpegProcess.StartInfo.CreateNoWindow = false;
@@ -420,6 +420,10 @@ namespace galrovo.processing
 
         internal void queueCmd(int cmd)
         {
+            lock (cmdQueue)
+            {
+                cmdQueue.AddLast(cmd);
+            }
         }
 
 

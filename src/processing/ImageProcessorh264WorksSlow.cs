@@ -94,12 +94,12 @@ namespace galrovo.processing
                 ffmpegProcess = new Process();
 				// Runs the encoder through cmd /k, so the process handle belongs to the shell, not
 				// to ffmpeg itself.
-				ffmpegProcess.StartInfo.FileName = "cmd.exe ";
+				ffmpegProcess.StartInfo.FileName = "cmd.exe";
                 // Reads BMP images from stdin and writes an MPEG-TS stream to stdout ("-"). The
                 // small probe size and zero analyze duration let output start without waiting to
                 // buffer input.
-                ffmpegProcess.StartInfo.Arguments = "/k " + Environment.CurrentDirectory + "\\ext\\ffmpeg.exe -i pipe:.bmp -vcodec libx264 -pix_fmt yuv420p -probesize 32 -analyzeduration 0 -intra -preset ultrafast -tune zerolatency -fflags nobuffer -bt 10 -r 30 -an -threads 0 -f mpegts -y -";
-                ffmpegProcess.StartInfo.WorkingDirectory = Environment.CurrentDirectory + "\\ext\\";
+                ffmpegProcess.StartInfo.Arguments = "/k " + Path.Combine(Environment.CurrentDirectory, "ext", "ffmpeg.exe") + " -i pipe:.bmp -vcodec libx264 -pix_fmt yuv420p -probesize 32 -analyzeduration 0 -intra -preset ultrafast -tune zerolatency -fflags nobuffer -bt 10 -r 30 -an -threads 0 -f mpegts -y -";
+                ffmpegProcess.StartInfo.WorkingDirectory = Path.Combine(Environment.CurrentDirectory, "ext");
 
                 // UseShellExecute must be false for standard input and output to be redirected.
                 ffmpegProcess.StartInfo.UseShellExecute = false;
@@ -428,6 +428,10 @@ namespace galrovo.processing
 
         internal void queueCmd(int cmd)
         {
+            lock (cmdQueue)
+            {
+                cmdQueue.AddLast(cmd);
+            }
         }
 
 

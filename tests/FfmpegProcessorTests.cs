@@ -1,0 +1,107 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using galrovo.data;
+using galrovo.processing;
+using Xunit;
+
+namespace galrovo.Tests
+{
+    public class FfmpegProcessorTests
+    {
+        public FfmpegProcessorTests()
+        {
+            Phone.inProgramFolder();
+        }
+
+        [Fact]
+        public void h264GoesToTheLocalPlayerAndQueuedCommandsToThePhone()
+        {
+            Settings settings = Phone.settings(320, 240);
+            DataBridge dataBridge = new DataBridge(settings);
+            ImageProcessorh264 h264 = new ImageProcessorh264(dataBridge, settings);
+            using (Phone phone = new Phone(dataBridge, h264))
+            {
+                h264.queueCmd(0x01020304);
+                phone.write(1);
+                Assert.Equal(new byte[] { 1, 2, 3, 4 }, phone.read(4));
+
+                TcpClient player = new TcpClient();
+                Assert.True(Phone.waitFor(() => { try { player.Connect("127.0.0.1", 1234); return true; } catch (SocketException) { return false; } }));
+                NetworkStream stream = player.GetStream();
+                stream.ReadTimeout = 30000;
+                String header = "";
+                while (!header.EndsWith("\r\n\r\n"))
+                    header += (char)Phone.read(stream, 1)[0];
+                Assert.StartsWith("HTTP/1.0 200 OK", header);
+                Phone.assertTransportStream(Phone.read(stream, 188 * 4));
+                h264.end();
+                player.Close();
+            }
+        }
+
+        [Fact]
+        public void h264ChunksGoToThePhoneLengthPrefixed()
+        {
+            Settings settings = Phone.settings(320, 240);
+            DataBridge dataBridge = new DataBridge(settings);
+            ImageProcessorh264WorksSlow h264 = new ImageProcessorh264WorksSlow(dataBridge, settings);
+            using (Phone phone = new Phone(dataBridge, h264))
+            {
+                MemoryStream received = new MemoryStream();
+                while (received.Length < 188 * 4)
+                {
+                    phone.write(1);
+                    byte[] chunk = phone.readFrame();
+                    received.Write(chunk, 0, chunk.Length);
+                }
+                Phone.assertTransportStream(received.ToArray());
+                h264.end();
+            }
+        }
+
+        [Fact]
+        public void ffmpegPushesTheFramesToThePhonesPort7778()
+        {
+            TcpListener push = new TcpListener(IPAddress.Loopback, 7778);
+            push.Start();
+            Settings settings = Phone.settings(320, 240);
+            DataBridge dataBridge = new DataBridge(settings);
+            ImageProcessorMjpgFF processor = new ImageProcessorMjpgFF(dataBridge, settings);
+            using (Phone phone = new Phone(dataBridge, processor))
+            {
+                bool requesting = true;
+                Thread requests = new Thread(() =>
+                {
+                    while (requesting)
+                    {
+                        phone.write(1);
+                        phone.readFrame();
+                    }
+                });
+                requests.Start();
+                Assert.True(Phone.waitFor(push.Pending));
+                NetworkStream stream = push.AcceptTcpClient().GetStream();
+                stream.ReadTimeout = 60000;
+                Phone.assertTransportStream(Phone.read(stream, 188 * 4));
+                requesting = false;
+                requests.Join();
+                processor.end();
+            }
+            push.Stop();
+        }
+
+        [Fact]
+        public void runProcessStartsTheBridgeFromExt()
+        {
+            Process adb = Utils.runProcess("adb", "forward tcp:7777 tcp:7777");
+            Assert.Contains("tcp:7777", adb.StandardOutput.ReadToEnd());
+            adb.WaitForExit();
+            Assert.Equal(0, adb.ExitCode);
+        }
+    }
+}
