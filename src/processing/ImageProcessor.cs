@@ -19,6 +19,7 @@ namespace galrovo.processing
         protected Settings settings;
         protected bool active = false;
 
+        private static ImageCodecInfo jpegCodec = Array.Find(ImageCodecInfo.GetImageEncoders(), codec => codec.FormatID == ImageFormat.Jpeg.Guid);
         private ConnectionManager connection;
         private Thread worker;
 
@@ -46,7 +47,6 @@ namespace galrovo.processing
         protected virtual void compressImage(Bitmap bitmap, Stream stream)
         {
             int level = settings.videoQuality == -1 ? 1 : Math.Min(9, settings.videoQuality);
-            ImageCodecInfo jpegCodec = Array.Find(ImageCodecInfo.GetImageEncoders(), codec => codec.FormatID == ImageFormat.Jpeg.Guid);
             EncoderParameters parameters = new EncoderParameters(1);
             parameters.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, (long)((10 - level) * 9));
             bitmap.Save(stream, jpegCodec, parameters);
