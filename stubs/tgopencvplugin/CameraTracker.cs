@@ -13,9 +13,9 @@ namespace tgopencvplugin
 
         public float[] getCurrentPosition(bool update)
         {
-            String seen = Environment.GetEnvironmentVariable("TRACKER_POSITION");
             if (tracking)
             {
+                String seen = Environment.GetEnvironmentVariable("TRACKER_POSITION");
                 for (int i = 0; i < 3; i++)
                 {
                     position[i] = seen == null ? 0 : float.Parse(seen.Split(',')[i], CultureInfo.InvariantCulture);
