@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
@@ -42,6 +43,33 @@ namespace galrovo.Tests
                 h264.end();
                 player.Close();
             }
+        }
+
+        [Fact]
+        public void h264StopEndsCleanlyAfterThePlayerHasLeft()
+        {
+            TcpListener video = ProgramTests.listen();
+            TcpListener sensor = ProgramTests.listen();
+            String file = ProgramTests.settingsFile(settings =>
+            {
+                settings["videoStream"] = 1;
+                settings["videoPort"] = ((IPEndPoint)video.LocalEndpoint).Port;
+                settings["sensorPort"] = ((IPEndPoint)sensor.LocalEndpoint).Port;
+            });
+            // The program runs in its own process: the test host ignores exceptions on other threads
+            List<String> lines = new List<String>();
+            Process program = ProgramTests.start(file, lines);
+            TcpClient player = null;
+            Assert.True(Phone.waitFor(() => { try { player = new TcpClient("127.0.0.1", 1234); return true; } catch (SocketException) { return false; } }));
+            player.GetStream().ReadTimeout = 30000;
+            Phone.read(player.GetStream(), 188 * 4);
+            player.Close();
+            Assert.True(Phone.waitFor(() => { lock (lines) { return lines.Exists(line => line != null && line.StartsWith("oops")); } }));
+            program.StandardInput.Close();
+            Assert.True(program.WaitForExit(30000));
+            Assert.Equal(0, program.ExitCode);
+            video.Stop();
+            sensor.Stop();
         }
 
         [Fact]

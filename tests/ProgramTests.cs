@@ -17,7 +17,7 @@ namespace galrovo.Tests
             Phone.inProgramFolder();
         }
 
-        private static String settingsFile(Action<JObject> change)
+        internal static String settingsFile(Action<JObject> change)
         {
             JObject settings = JObject.Parse(File.ReadAllText("settings.json"));
             change(settings);
@@ -26,11 +26,24 @@ namespace galrovo.Tests
             return file;
         }
 
-        private static TcpListener listen()
+        internal static TcpListener listen()
         {
             TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             return listener;
+        }
+
+        internal static Process start(String file, List<String> lines)
+        {
+            Process program = new Process();
+            program.StartInfo = new ProcessStartInfo("mono", "galrovo.exe " + file);
+            program.StartInfo.UseShellExecute = false;
+            program.StartInfo.RedirectStandardInput = true;
+            program.StartInfo.RedirectStandardOutput = true;
+            program.OutputDataReceived += (sender, line) => { lock (lines) { lines.Add(line.Data); } };
+            program.Start();
+            program.BeginOutputReadLine();
+            return program;
         }
 
         [Fact]
@@ -43,15 +56,8 @@ namespace galrovo.Tests
                 settings["videoPort"] = ((IPEndPoint)video.LocalEndpoint).Port;
                 settings["sensorPort"] = ((IPEndPoint)sensor.LocalEndpoint).Port;
             });
-            Process program = new Process();
-            program.StartInfo = new ProcessStartInfo("mono", "galrovo.exe " + file);
-            program.StartInfo.UseShellExecute = false;
-            program.StartInfo.RedirectStandardInput = true;
-            program.StartInfo.RedirectStandardOutput = true;
             List<String> lines = new List<String>();
-            program.OutputDataReceived += (sender, line) => { lock (lines) { lines.Add(line.Data); } };
-            program.Start();
-            program.BeginOutputReadLine();
+            Process program = start(file, lines);
 
             NetworkStream videoStream = video.AcceptTcpClient().GetStream();
             videoStream.ReadTimeout = 30000;

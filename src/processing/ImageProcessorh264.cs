@@ -172,9 +172,12 @@ namespace galrovo.processing
 
             }
 
-            // Runs only after active is cleared and the current read returns. The listening socket
-            // itself is not closed here.
-            local.Shutdown(SocketShutdown.Both);
+            // Runs only after active is cleared and the current read returns. A player that has
+            // already left is only closed. The listening socket itself is not closed here.
+            if (local.Connected)
+            {
+                local.Shutdown(SocketShutdown.Both);
+            }
             local.Close();
         }
 
