@@ -65,9 +65,7 @@ namespace galrovo.Tests
             Phone.read(player.GetStream(), 188 * 4);
             player.Close();
             Assert.True(Phone.waitFor(() => { lock (lines) { return lines.Exists(line => line != null && line.StartsWith("oops")); } }));
-            program.StandardInput.Close();
-            Assert.True(program.WaitForExit(30000));
-            Assert.Equal(0, program.ExitCode);
+            ProgramTests.stopsWith0(program);
             video.Stop();
             sensor.Stop();
         }

@@ -46,6 +46,16 @@ namespace galrovo.Tests
             return program;
         }
 
+        /// <summary>
+        /// Enter (the end of its input) ends the program with 0.
+        /// </summary>
+        internal static void stopsWith0(Process program)
+        {
+            program.StandardInput.Close();
+            Assert.True(program.WaitForExit(30000));
+            Assert.Equal(0, program.ExitCode);
+        }
+
         [Fact]
         public void startStreamsTheScreenAndReadsHeadTracking()
         {
@@ -73,9 +83,7 @@ namespace galrovo.Tests
             sensor.AcceptTcpClient().GetStream().Write(packet, 0, 53);
             Assert.True(Phone.waitFor(() => { lock (lines) { return lines.Contains("Sensor 0 0 0 33 0 0 axis 0 0 0 0 0 0 triggers False False False"); } }));
 
-            program.StandardInput.Close();
-            Assert.True(program.WaitForExit(30000));
-            Assert.Equal(0, program.ExitCode);
+            stopsWith0(program);
             video.Stop();
             sensor.Stop();
         }
