@@ -94,7 +94,7 @@ namespace galrovo
             Console.ReadLine();
             endVideo();
             sensor.end();
-            // The HTTP thread of ImageProcessorh264 may still wait in Accept
+            // Threads that are still blocked end with the process
             Environment.Exit(0);
             return 0;
         }

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using galrovo.data;
@@ -19,12 +20,23 @@ namespace galrovo.Tests
             Phone.inProgramFolder();
         }
 
+        private static void endEncoder(object processor)
+        {
+            ((Process)processor.GetType().GetField("ffmpegProcess", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(processor)).Kill();
+        }
+
         [Fact]
         public void h264GoesToTheLocalPlayerAndQueuedCommandsToThePhone()
         {
             Settings settings = Phone.settings(320, 240);
             DataBridge dataBridge = new DataBridge(settings);
             ImageProcessorh264 h264 = new ImageProcessorh264(dataBridge, settings);
+            // Stopped before any player came, it closes its port and starts again on the next connection
+            using (new Phone(dataBridge, h264))
+            {
+                h264.end();
+            }
+            Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", 1234));
             using (Phone phone = new Phone(dataBridge, h264))
             {
                 h264.queueCmd(0x01020304);
@@ -40,6 +52,11 @@ namespace galrovo.Tests
                     header += (char)Phone.read(stream, 1)[0];
                 Assert.StartsWith("HTTP/1.0 200 OK", header);
                 Phone.assertTransportStream(Phone.read(stream, 188 * 4));
+                // When the encoder ends, so does the player's stream
+                endEncoder(h264);
+                while (stream.Read(new byte[4096], 0, 4096) > 0)
+                {
+                }
                 h264.end();
                 player.Close();
             }
@@ -65,6 +82,11 @@ namespace galrovo.Tests
             Phone.read(player.GetStream(), 188 * 4);
             player.Close();
             Assert.True(Phone.waitFor(() => { lock (lines) { return lines.Exists(line => line != null && line.StartsWith("oops")); } }));
+            // The next player gets the stream
+            player = new TcpClient("127.0.0.1", 1234);
+            player.GetStream().ReadTimeout = 30000;
+            Assert.StartsWith("HTTP/1.0 200 OK", Encoding.ASCII.GetString(Phone.read(player.GetStream(), 188 * 4)));
+            player.Close();
             ProgramTests.stopsWith0(program);
             video.Stop();
             sensor.Stop();
@@ -73,9 +95,11 @@ namespace galrovo.Tests
         [Fact]
         public void h264ChunksGoToThePhoneLengthPrefixed()
         {
+            File.Delete("C:\\tmp\\test.mts");
             Settings settings = Phone.settings(320, 240);
             DataBridge dataBridge = new DataBridge(settings);
             ImageProcessorh264WorksSlow h264 = new ImageProcessorh264WorksSlow(dataBridge, settings);
+            Assert.False(File.Exists("C:\\tmp\\test.mts"));
             using (Phone phone = new Phone(dataBridge, h264))
             {
                 MemoryStream received = new MemoryStream();
@@ -86,6 +110,10 @@ namespace galrovo.Tests
                     received.Write(chunk, 0, chunk.Length);
                 }
                 Phone.assertTransportStream(received.ToArray());
+                // When the encoder ends, what it wrote still comes, and no empty chunks after it
+                endEncoder(h264);
+                phone.stream.ReadTimeout = 2000;
+                Assert.Throws<IOException>(new Action(() => { while (true) { phone.write(1); Assert.NotEmpty(phone.readFrame()); } }));
                 h264.end();
             }
         }

@@ -153,7 +153,7 @@ namespace galrovo.Tests
                 {
                     sendAndWait(phone, packet(53, 90, 0, 0), axis => axis[1] == 5);
                     Assert.Equal(rotated ? 2 : 1, dataBridge.sensorAxis[0], 4);
-                    Assert.Equal(rotated ? 1 : 2, dataBridge.sensorAxis[2], 4);
+                    Assert.Equal(rotated ? -1 : 2, dataBridge.sensorAxis[2], 4);
                     sensor.end();
                 }
             }

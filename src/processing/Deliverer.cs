@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
+using System.Threading;
 
 namespace galrovo.processing
 {
@@ -71,14 +72,21 @@ namespace galrovo.processing
 
 
         /// <summary>
-        /// Runs while active is set and queues one stream on each pass. When the idle pool is empty
-        /// it creates a new stream, so the requested queue is not capped by queueSize.
+        /// Runs while active is set and queues one stream each time the last one has been taken.
+        /// When the idle pool is empty it creates a new stream, so streams are not capped by
+        /// queueSize.
         /// </summary>
         public void listenClientRequest()
         {
             MemoryStream stream = null;
             while (active)
             {
+                // Wait until the last requested stream has been taken
+                while (active && requestedStreams.Count > 0)
+                {
+                    Thread.Sleep(4);
+                }
+
                 // Free one idle stream
                 lock (idleStreams)
                 {
@@ -118,8 +126,8 @@ namespace galrovo.processing
                 {
                     if (deliveryStreams.Count > 0)
                     {
-                        // Reads the head of the queue but leaves it in the delivery queue.
                         delivery = deliveryStreams.First.Value;
+                        deliveryStreams.RemoveFirst();
                     }
                 }
 

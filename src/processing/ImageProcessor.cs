@@ -108,7 +108,7 @@ namespace galrovo.processing
                     time += stopwatch.ElapsedMilliseconds;
                     if (images++ > 100)
                     {
-                        long average = time / images;
+                        long average = time / (images - 1);
                         dataBridge.notifySpeed((int)(1000 / Math.Max(1, average)), -1);
                         adjustCompression(average > Consts.VIDEO_LAG_TIMEOUT);
                         time = 0;

@@ -88,6 +88,8 @@ namespace galrovo.processing
             catch (Exception)
             {
 				dataBridge.notifyInfoMsg(1, 0, "Nvidia check failed");
+                if (res != null)
+                    res.disposeFast();
                 res = null;
             }
             return res;

@@ -25,10 +25,9 @@ namespace galrovo.processing {
 
 		internal override void init() {
 			ffmpegProcess = new Process();
-			ffmpegProcess.StartInfo.FileName = "cmd.exe";
-			// The "/k" keeps cmd.exe alive after ffmpeg exits, so Kill in endInternal targets the
-			// shell process.
-			ffmpegProcess.StartInfo.Arguments = "/k " + Path.Combine(Environment.CurrentDirectory, "ext", "ffmpeg") + " -i pipe:.bmp -vf scale=1280:720 -an -f mpegts -c:v libx264 tcp://" + settings.ipAddress + ":7778"; 
+			// The encoder runs itself, not through a shell, so Kill in endInternal ends ffmpeg.
+			ffmpegProcess.StartInfo.FileName = Path.Combine(Environment.CurrentDirectory, "ext", "ffmpeg.exe");
+			ffmpegProcess.StartInfo.Arguments = "-i pipe:.bmp -vf scale=1280:720 -an -f mpegts -c:v libx264 tcp://" + settings.ipAddress + ":7778"; 
 			ffmpegProcess.StartInfo.WorkingDirectory = Path.Combine(Environment.CurrentDirectory, "ext");
 			ffmpegProcess.StartInfo.UseShellExecute = false;
 			// Stderr must be redirected and drained by writeConsole, otherwise a full stderr pipe

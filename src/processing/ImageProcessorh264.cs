@@ -34,6 +34,10 @@ namespace galrovo.processing
 
         private Thread outputPipe;
 
+        private Thread httpThread;
+
+        private Socket nimSocket;
+
         private Process ffmpegProcess; 
 
         private BinaryWriter writer;
@@ -79,10 +83,10 @@ namespace galrovo.processing
 
 
 				ffmpegProcess = new Process();
-				ffmpegProcess.StartInfo.FileName = "cmd.exe";
+				ffmpegProcess.StartInfo.FileName = Path.Combine(Environment.CurrentDirectory, "ext", "ffmpeg.exe");
                 // Every frame is intra-coded with no B-frames, lookahead or reference search,
                 // which keeps encoder latency low. The output is MPEG-TS on stdout.
-                ffmpegProcess.StartInfo.Arguments = "/k " + Path.Combine(Environment.CurrentDirectory, "ext", "ffmpeg.exe") + " -i pipe:.bmp -vcodec libx264 -pix_fmt yuv420p -intra -preset ultrafast -tune zerolatency -me_range 1 -me_method 0 -fflags nobuffer -rc-lookahead 0 -flags low_delay -direct-pred 0 -refs 0 -bf 0 -g 0 -an -threads 0 -thread_type frame -f mpegts -y -";
+                ffmpegProcess.StartInfo.Arguments = "-i pipe:.bmp -vcodec libx264 -pix_fmt yuv420p -intra -preset ultrafast -tune zerolatency -me_range 1 -me_method 0 -fflags nobuffer -rc-lookahead 0 -flags low_delay -direct-pred 0 -refs 0 -bf 0 -g 0 -an -threads 0 -thread_type frame -f mpegts -y -";
                 ffmpegProcess.StartInfo.WorkingDirectory = Path.Combine(Environment.CurrentDirectory, "ext");
 
                 ffmpegProcess.StartInfo.UseShellExecute = false;
@@ -103,7 +107,7 @@ namespace galrovo.processing
 
                 // The HTTP thread is the only reader of the encoder's stdout. Without a client,
                 // Accept blocks and the output pipe is never drained.
-                Thread httpThread = new Thread(this.httpServer);
+                httpThread = new Thread(this.httpServer);
                 httpThread.Priority = ThreadPriority.Highest;
                 httpThread.Start();
             }
@@ -119,12 +123,12 @@ namespace galrovo.processing
 
         private void httpServer()
         {
-            Socket nimSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            nimSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
             
             
             
-            // Binds to loopback only, so just local players can connect. It accepts a single
-            // client.
+            // Binds to loopback only, so just local players can connect. It serves one client at
+            // a time.
             nimSocket.Bind(new IPEndPoint(IPAddress.Loopback, 1234));
             Console.WriteLine("Waiting for httpconnect");
             nimSocket.Listen(10);
@@ -163,17 +167,31 @@ namespace galrovo.processing
 
 
                     Console.WriteLine("Done read");
+                    // The encoder has ended and closed its output
+                    if (read == 0)
+                    {
+                        break;
+                    }
                 }
                 catch (Exception e)
                 {
                     Console.WriteLine("oops " + e);
+                    // The player has left: the next one gets the stream
+                    if (active && !local.Connected)
+                    {
+                        local.Close();
+                        local = nimSocket.Accept();
+                        local.NoDelay = true;
+                        local.Send(System.Text.Encoding.UTF8.GetBytes("HTTP/1.0 200 OK\r\nContent-Type:video/mts\r\n\r\n"));
+                    }
                 }
 
 
             }
 
-            // Runs only after active is cleared and the current read returns. A player that has
-            // already left is only closed. The listening socket itself is not closed here.
+            // Runs after active is cleared and the current read returns, or once the encoder has
+            // ended. A player that has already left is only closed. end() closes the listening
+            // socket.
             if (local.Connected)
             {
                 local.Shutdown(SocketShutdown.Both);
@@ -372,7 +390,7 @@ namespace galrovo.processing
                                 // The rate is 1000 divided by the average milliseconds per chunk,
                                 // clamped to at least 1 ms. For example, 2020 ms over 101 chunks
                                 // reports 50.
-                                dataBridge.notifySpeed((int)(1000 / Math.Max(1, time / images)), -1);
+                                dataBridge.notifySpeed((int)(1000 / Math.Max(1, time / (images - 1))), -1);
                                 time = 0;
                                 images = 1;
                             }
@@ -473,7 +491,8 @@ namespace galrovo.processing
 
         /// <summary>
         /// outputPipe is never set in this class, so that block is skipped. The HTTP thread ends
-        /// only after active is cleared and its blocking read returns.
+        /// once the encoder is stopped and its blocking read returns; one still waiting for a
+        /// player is aborted.
         /// </summary>
         public void end()
         {
@@ -539,6 +558,24 @@ namespace galrovo.processing
                     }
                 }
 
+                if (httpThread != null)
+                {
+                    if (httpThread.IsAlive)
+                    {
+                        Thread.Sleep(100);
+
+                        if (httpThread.IsAlive)
+                        {
+                            httpThread.Abort();
+                            httpThread = null;
+                        }
+                    }
+                }
+
+                if (nimSocket != null)
+                {
+                    nimSocket.Close();
+                }
 
                 if (connection != null)
                 {

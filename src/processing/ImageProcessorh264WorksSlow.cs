@@ -52,10 +52,9 @@ namespace galrovo.processing
 
 
         /// <summary>
-        /// Opens or truncates this file as soon as the object is built, even if no connection ever
-        /// follows.
+        /// Nothing opens or writes this file.
         /// </summary>
-        BinaryWriter writerFile = new BinaryWriter(File.Open("C:\\tmp\\test.mts", FileMode.Create));
+        BinaryWriter writerFile;
 
 
 
@@ -92,13 +91,12 @@ namespace galrovo.processing
 
                 // Setup and start process
                 ffmpegProcess = new Process();
-				// Runs the encoder through cmd /k, so the process handle belongs to the shell, not
-				// to ffmpeg itself.
-				ffmpegProcess.StartInfo.FileName = "cmd.exe";
+				// Runs the encoder itself, not through a shell, so the process handle is ffmpeg's.
+				ffmpegProcess.StartInfo.FileName = Path.Combine(Environment.CurrentDirectory, "ext", "ffmpeg.exe");
                 // Reads BMP images from stdin and writes an MPEG-TS stream to stdout ("-"). The
                 // small probe size and zero analyze duration let output start without waiting to
                 // buffer input.
-                ffmpegProcess.StartInfo.Arguments = "/k " + Path.Combine(Environment.CurrentDirectory, "ext", "ffmpeg.exe") + " -i pipe:.bmp -vcodec libx264 -pix_fmt yuv420p -probesize 32 -analyzeduration 0 -intra -preset ultrafast -tune zerolatency -fflags nobuffer -bt 10 -r 30 -an -threads 0 -f mpegts -y -";
+                ffmpegProcess.StartInfo.Arguments = "-i pipe:.bmp -vcodec libx264 -pix_fmt yuv420p -probesize 32 -analyzeduration 0 -intra -preset ultrafast -tune zerolatency -fflags nobuffer -bt 10 -r 30 -an -threads 0 -f mpegts -y -";
                 ffmpegProcess.StartInfo.WorkingDirectory = Path.Combine(Environment.CurrentDirectory, "ext");
 
                 // UseShellExecute must be false for standard input and output to be redirected.
@@ -266,13 +264,19 @@ namespace galrovo.processing
 
                         
 
-                        // After a stop the chunk is neither queued nor returned, so it leaves the
-                        // pool.
-                        if (active)
+                        // After a stop, or an empty read at the end of the encoder's output, the
+                        // chunk is neither queued nor returned, so it leaves the pool.
+                        if (active && stream.Position > 0)
                         {
                             Console.WriteLine("Sending chunk " + stream.Position);
                             streamPool.addFilledStream(stream);
 
+                        }
+
+                        // The encoder has ended and closed its output
+                        if (read == 0)
+                        {
+                            break;
                         }
 
 
@@ -375,7 +379,7 @@ namespace galrovo.processing
                                 // The average time per chunk is at least 1 ms, which avoids
                                 // dividing by zero. For example, 101 chunks in 3030 ms average 30
                                 // ms, which reports 33.
-                                dataBridge.notifySpeed((int)(1000 / Math.Max(1, time / images)),-1);
+                                dataBridge.notifySpeed((int)(1000 / Math.Max(1, time / (images - 1))),-1);
                                 time = 0;
                                 images = 1;
                             }
@@ -538,7 +542,7 @@ namespace galrovo.processing
                     try
                     {
                         Console.WriteLine("Stopping");
-                        // Killing the process ends cmd.exe.
+                        // Killing the process ends the encoder.
                         ffmpegProcess.CloseMainWindow();
                         if (!ffmpegProcess.HasExited)
                             ffmpegProcess.Kill();

@@ -176,7 +176,7 @@ namespace galrovo.processing {
 							double sin = Math.Sin( rotation );
 							sensorAxis[0] = (float)( currentPosition[0] * cos + currentPosition[2] * sin );
 							sensorAxis[1] = currentPosition[1];
-							sensorAxis[2] = (float)( currentPosition[0] * sin + currentPosition[2] * cos );
+							sensorAxis[2] = (float)( -currentPosition[0] * sin + currentPosition[2] * cos );
 						}
 						else {
 							sensorAxis[0] = currentPosition[0];
@@ -213,7 +213,7 @@ namespace galrovo.processing {
 					// Reports every ~200 packets; the +1 avoids division by zero when the mean is
 					// 0 ms, e.g. mean 15 ms gives 1000/16 = 62.
 					if ( timesCount++ > 200 ) {
-						dataBridge.notifySpeed( -1, (int) ( 1000 / ( timesSum / timesCount + 1 ) ) );
+						dataBridge.notifySpeed( -1, (int) ( 1000 / ( timesSum / ( timesCount - 1 ) + 1 ) ) );
 						timesSum = 0;
 						timesCount = 1;
 					}
