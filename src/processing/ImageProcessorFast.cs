@@ -97,7 +97,7 @@ namespace galrovo.processing
 
         protected void initFast(int width, int height)
         {
-            FastVideo.fastSurfaceFormat_t yuvSurfFormat = FastVideo.fastSurfaceFormat_t.FASTVIDEO_ARGB8_SURFACE;
+            FastVideo.fastSurfaceFormat_t surfaceFormat = FastVideo.fastSurfaceFormat_t.FASTVIDEO_ARGB8_SURFACE;
 
             // Re-initialising first releases the previous encoder, import handle, surface and host
             // buffer.
@@ -108,16 +108,16 @@ namespace galrovo.processing
             jfifInfo.jpegFmt = fastJpegFormat_t.FASTVIDEO_JPEG_FORMAT_YUV_420;
             jfifInfo.restartInterval = MAX_CODE_LEN;
             jfifInfo.jpegMode = fastJpegMode_t.FASTVIDEO_JPEG_MODE_BASELINE;
-            jfifInfo.bitsPerChannel = Handle_t.GetBitsPerChannelFromSurface(yuvSurfFormat);
+            jfifInfo.bitsPerChannel = Handle_t.GetBitsPerChannelFromSurface(surfaceFormat);
 
             jfifInfo.width = (uint)width;
             jfifInfo.height = (uint)height;
-            hImportFromHost = new fastImportFromHostHandle_t(yuvSurfFormat, jfifInfo.width, jfifInfo.height, out srcBuffer);
+            hImportFromHost = new fastImportFromHostHandle_t(surfaceFormat, jfifInfo.width, jfifInfo.height, out srcBuffer);
 
             hEncoder = new fastJpegEncoderHandle_t((uint)width, (uint)height, srcBuffer);
             // The host buffer gets twice the pitch times height of the source surface. The size
             // field is then reset to 0, and fastJfifStoreToStream copies no payload while it is 0.
-            jfifInfo.bytestreamSize = Handle_t.GetPitchFromSurface(yuvSurfFormat, jfifInfo.width) * jfifInfo.height;
+            jfifInfo.bytestreamSize = Handle_t.GetPitchFromSurface(surfaceFormat, jfifInfo.width) * jfifInfo.height;
             jfifInfo.h_Bytestream = Handle_t.Malloc((int)jfifInfo.bytestreamSize * 2);
             jfifInfo.bytestreamSize = 0;
         }

@@ -36,7 +36,7 @@ namespace galrovo.processing
 
         private Thread httpThread;
 
-        private Socket nimSocket;
+        private Socket serverSocket;
 
         private Process ffmpegProcess; 
 
@@ -123,17 +123,17 @@ namespace galrovo.processing
 
         private void httpServer()
         {
-            nimSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            serverSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
             
             
             
             // Binds to loopback only, so just local players can connect. It serves one client at
             // a time.
-            nimSocket.Bind(new IPEndPoint(IPAddress.Loopback, 1234));
+            serverSocket.Bind(new IPEndPoint(IPAddress.Loopback, 1234));
             Console.WriteLine("Waiting for httpconnect");
-            nimSocket.Listen(10);
+            serverSocket.Listen(10);
 
-            Socket local = nimSocket.Accept();
+            Socket local = serverSocket.Accept();
 
             Console.WriteLine("Established httpconnect");
             local.NoDelay = true;
@@ -180,7 +180,7 @@ namespace galrovo.processing
                     if (active && !local.Connected)
                     {
                         local.Close();
-                        local = nimSocket.Accept();
+                        local = serverSocket.Accept();
                         local.NoDelay = true;
                         local.Send(System.Text.Encoding.UTF8.GetBytes("HTTP/1.0 200 OK\r\nContent-Type:video/mts\r\n\r\n"));
                     }
@@ -457,15 +457,15 @@ namespace galrovo.processing
 
                 // Send image length (always 4 bytes, can not use int due to various arch)
                 byte[] streamLength = BitConverter.GetBytes(stream.Position);
-                byte[] streamLength2 = new byte[4];
+                byte[] lengthPrefix = new byte[4];
 
 
                 for (int i = 0; i < 4; i++)
                 {
-                    streamLength2[3 - i] = streamLength[i];
+                    lengthPrefix[3 - i] = streamLength[i];
                 }
 
-                connection.write(streamLength2);
+                connection.write(lengthPrefix);
 
                 connection.write(stream.ToArray(), (int)stream.Position);
             }
@@ -572,9 +572,9 @@ namespace galrovo.processing
                     }
                 }
 
-                if (nimSocket != null)
+                if (serverSocket != null)
                 {
-                    nimSocket.Close();
+                    serverSocket.Close();
                 }
 
                 if (connection != null)

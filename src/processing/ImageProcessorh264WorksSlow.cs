@@ -452,16 +452,16 @@ namespace galrovo.processing
 
                 // Send image length (always 4 bytes, can not use int due to various arch)
                 byte[] streamLength = BitConverter.GetBytes(stream.Position);
-                byte[] streamLength2 = new byte[4];
+                byte[] lengthPrefix = new byte[4];
 
 
                 for (int i = 0; i < 4; i++)
                 {
                     // Writes the bytes in reverse, so 0x00012345 goes out as 00 01 23 45.
-                    streamLength2[3 - i] = streamLength[i];
+                    lengthPrefix[3 - i] = streamLength[i];
                 }
 
-                connection.write(streamLength2);
+                connection.write(lengthPrefix);
 
                 // ToArray copies the whole buffer, but only the first Position bytes are written.
                 connection.write(stream.ToArray(), (int)stream.Position);

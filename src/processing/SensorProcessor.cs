@@ -108,7 +108,7 @@ namespace galrovo.processing {
 			while ( active ) {
 				try {
 					// GET SENSOR AXIS DATA
-					int r0 = connection.read( data );
+					int read = connection.read( data );
 
 					// CHECK IF DISCONNECTED
 					if ( data[0] == 0x66 ) {
@@ -117,7 +117,7 @@ namespace galrovo.processing {
 					}
 
 					// CHECK IF WRONG DATA
-					if ( r0 == -1 || data[0] != 0x21 ) {
+					if ( read == -1 || data[0] != 0x21 ) {
 						dataBridge.notifyInfoMsg( DataBridge.LOG_INFO, 0, "Wrong sensor data" );
 						break;
 					}
