@@ -48,7 +48,7 @@ namespace galrovo.processing
         {
             int level = settings.videoQuality == -1 ? 1 : Math.Min(9, settings.videoQuality);
             EncoderParameters parameters = new EncoderParameters(1);
-            parameters.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, (long)((10 - level) * 9));
+            parameters.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, (10 - level) * 9);
             bitmap.Save(stream, jpegCodec, parameters);
         }
 

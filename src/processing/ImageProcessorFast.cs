@@ -284,7 +284,7 @@ namespace galrovo.processing
             UInt32 numOfAlphabetsInBytestream = 0;
 
             for (uint i = 0; i < MAX_CODE_LEN; i++)
-                numOfAlphabetsInBytestream += (UInt32)table.bucket[i];
+                numOfAlphabetsInBytestream += table.bucket[i];
 
             BinaryWriter binaryWriter = new BinaryWriter(_stream);
             binaryWriter.Write(BE2LE(0xFFC4));
@@ -335,7 +335,7 @@ namespace galrovo.processing
             for (byte i = 0; i < NumOfchs; i++)
             {
                 byte chId = ChannelLabelFromChannelPos(i);
-                byte h_v_Samplings = (byte)((vertSampls[(int)i] << 4) | horzSampls[(int)i]);
+                byte h_v_Samplings = (byte)((vertSampls[i] << 4) | horzSampls[i]);
                 byte QTable = (byte)Map_host(scanStruct.quantTableMask, i);
 
                 binaryWriter.Write(chId);
@@ -351,7 +351,7 @@ namespace galrovo.processing
             byte NumOfchs = (byte)((samplingFmt == fastJpegFormat_t.FASTVIDEO_JPEG_FORMAT_MONO) ? 1 : 3);
 
             BinaryWriter binaryWriter = new BinaryWriter(_stream);
-            binaryWriter.Write(BE2LE((ushort)0xFFDA));
+            binaryWriter.Write(BE2LE(0xFFDA));
             // The length is 6 fixed bytes plus 2 per channel, so 12 for colour.
             binaryWriter.Write(BE2LE((ushort)(6 + 2 * NumOfchs)));
             binaryWriter.Write(NumOfchs);
@@ -500,8 +500,8 @@ namespace galrovo.processing
             }
 
             AppendSOF0(_stream,
-                       (ushort)imageH,
-                       (ushort)imageW,
+                       imageH,
+                       imageW,
                        bitsPerChannel,
                        scanMap,
                        samplingFmt);

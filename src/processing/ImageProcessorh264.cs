@@ -424,8 +424,7 @@ namespace galrovo.processing
 
         protected void sendCmd(int cmd)
         {
-            bool success = validate();
-            if (success)
+            if (validate())
             {
                
                 // Send image length (always 4 bytes, can not use int due to various arch)
@@ -451,8 +450,7 @@ namespace galrovo.processing
 
         protected void send(MemoryStream stream)
         {
-            bool success = validate();
-            if (success)
+            if (validate())
             {
 
                 // Send image length (always 4 bytes, can not use int due to various arch)

@@ -171,7 +171,7 @@ namespace galrovo.processing {
 						if ( rotatedPosition ) {
 							// Rotates tracker X/Z by the current yaw so movement follows head
 							// direction.
-							double rotation = Math.PI * (double)sensorAxis[3] / 180f;
+							double rotation = Math.PI * sensorAxis[3] / 180f;
 							double cos = Math.Cos( rotation );
 							double sin = Math.Sin( rotation );
 							sensorAxis[0] = (float)( currentPosition[0] * cos + currentPosition[2] * sin );
@@ -189,7 +189,7 @@ namespace galrovo.processing {
 					if ( predictiveSensor != 0 ) {
 						// predictiveSensor 5 gives weight about 0.98; weights above 1 overshoot
 						// past the extrapolated value.
-						float predictiveness = (float) predictiveSensor / 5.1f;
+						float predictiveness = predictiveSensor / 5.1f;
 						// Scales the per-update delta to a 60 Hz reference; the rate is clamped to
 						// at least 5 to bound the factor at 12.
 						float updateScale = 60f / Math.Max( 5, dataBridge.getLastSpeed()[0] );
