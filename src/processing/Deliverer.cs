@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Threading;
+using galrovo.data;
 
 namespace galrovo.processing
 {
@@ -84,7 +85,7 @@ namespace galrovo.processing
                 // Wait until the last requested stream has been taken
                 while (active && requestedStreams.Count > 0)
                 {
-                    Thread.Sleep(4);
+                    Thread.Sleep(Consts.WAIT_DELAY);
                 }
 
                 // Free one idle stream

@@ -55,7 +55,7 @@ namespace galrovo.processing
                 compressionHint = 4;
             if (compressionHint<0)
                 compressionHint = 0;
-            dataBridge.notifyInfoMsg(0, 0, "Compression hint "+compressionHint);
+            dataBridge.notifyInfoMsg(DataBridge.LOG_STATUS, 0, "Compression hint "+compressionHint);
         }
 
         protected override void resetAdjustCompression()
@@ -87,7 +87,7 @@ namespace galrovo.processing
             }
             catch (Exception)
             {
-				dataBridge.notifyInfoMsg(1, 0, "Nvidia check failed");
+				dataBridge.notifyInfoMsg(DataBridge.LOG_INFO, 0, "Nvidia check failed");
                 if (res != null)
                     res.disposeFast();
                 res = null;

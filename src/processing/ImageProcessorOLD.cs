@@ -3,6 +3,7 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Threading;
 using System.Drawing.Drawing2D;
+using galrovo.data;
 
 namespace galrovo.processing
 {
@@ -80,7 +81,7 @@ namespace galrovo.processing
                     {
                         // Waits 4 ms before the next try when the compressor reports it did not
                         // finish.
-                        Thread.Sleep(4);
+                        Thread.Sleep(Consts.WAIT_DELAY);
                     }
                 }
             }

@@ -73,7 +73,7 @@ namespace galrovo.processing
             this.connection = connection;
             try
             {
-                dataBridge.notifyInfoMsg(1, 0, "Connection established (video)");
+                dataBridge.notifyInfoMsg(DataBridge.LOG_INFO, 0, "Connection established (video)");
                 active = true;
 
                 // Start thread that send data to client
@@ -114,7 +114,7 @@ namespace galrovo.processing
             catch (Exception)
             {
                 active = false;
-                dataBridge.notifyInfoMsg(3, 0, "Connection established (video)");
+                dataBridge.notifyInfoMsg(DataBridge.LOG_WARNING, 0, "Connection established (video)");
             }
 
 
@@ -227,21 +227,21 @@ namespace galrovo.processing
                     else
                     {
                         // No bitmap to process
-                        Thread.Sleep(4);
+                        Thread.Sleep(Consts.WAIT_DELAY);
                     }
 
                 }
             }
             catch (ThreadAbortException)
             {
-                dataBridge.notifyInfoMsg(0, 0, "Aborted image compression");
+                dataBridge.notifyInfoMsg(DataBridge.LOG_STATUS, 0, "Aborted image compression");
             }
             catch (Exception e)
             {
 
                 if (active)
                 {
-                    dataBridge.notifyInfoMsg(3, 5, e.ToString());
+                    dataBridge.notifyInfoMsg(DataBridge.LOG_WARNING, 5, e.ToString());
                 }
             }
 
@@ -307,7 +307,7 @@ namespace galrovo.processing
                     }
                     else
                     {
-                        Thread.Sleep(4);
+                        Thread.Sleep(Consts.WAIT_DELAY);
                     }
                 }
                 catch (Exception e)
@@ -347,7 +347,7 @@ namespace galrovo.processing
                         // Wait until the client is ready
                         while (active && !connection.available())
                         {
-                            Thread.Sleep(4);
+                            Thread.Sleep(Consts.WAIT_DELAY);
                         }
 
                         // Only send if the thread is still alive
@@ -366,9 +366,9 @@ namespace galrovo.processing
 
                             // Caps the payload at 1,499,996 bytes, so payload plus the 4-byte
                             // length stays within 1,500,000.
-                            if (length > 1500000-4)
+                            if (length > Consts.BUFFER_LENGTH - 4)
                             {
-                                dataBridge.notifyInfoMsg(1, 1, "Frame too large, skipping");
+                                dataBridge.notifyInfoMsg(DataBridge.LOG_INFO, 1, "Frame too large, skipping");
                                 streamPool.addEmptyStream(stream);
 
                             }
@@ -401,7 +401,7 @@ namespace galrovo.processing
                         else
                         {
                             // no stream available
-                            Thread.Sleep(4);
+                            Thread.Sleep(Consts.WAIT_DELAY);
                         }
                     }
 
@@ -409,7 +409,7 @@ namespace galrovo.processing
             }
             catch (ThreadAbortException e)
             {
-                dataBridge.notifyInfoMsg(0, 0, "Aborted image delivery");
+                dataBridge.notifyInfoMsg(DataBridge.LOG_STATUS, 0, "Aborted image delivery");
             }
             catch (Exception e)
             {
@@ -417,7 +417,7 @@ namespace galrovo.processing
                 // Skip
                 if (active)
                 {
-                    dataBridge.notifyInfoMsg(3, 7, "Could not deliver frame to client, reason " + e.ToString());
+                    dataBridge.notifyInfoMsg(DataBridge.LOG_WARNING, 7, "Could not deliver frame to client, reason " + e.ToString());
                 }
             }
         }
@@ -479,7 +479,7 @@ namespace galrovo.processing
             {
                 if (active)
                 {
-                    dataBridge.notifyInfoMsg(3, 0, "Client stopped requesting data");
+                    dataBridge.notifyInfoMsg(DataBridge.LOG_WARNING, 0, "Client stopped requesting data");
                 }
                 success = false;
             }
@@ -497,7 +497,7 @@ namespace galrovo.processing
             if (active)
             {
                 active = false;
-                dataBridge.notifyInfoMsg(0, 0, "Stopping video");
+                dataBridge.notifyInfoMsg(DataBridge.LOG_STATUS, 0, "Stopping video");
                 if (sendWorker != null)
                 {
                     if (sendWorker.IsAlive)
@@ -552,7 +552,7 @@ namespace galrovo.processing
                     }
                     catch (Exception e)
                     {
-                        dataBridge.notifyInfoMsg(1, 0, "Unable to stop video encoder " + e);
+                        dataBridge.notifyInfoMsg(DataBridge.LOG_INFO, 0, "Unable to stop video encoder " + e);
                     }
                 }
 
@@ -581,7 +581,7 @@ namespace galrovo.processing
                     connection.end();
                 }
 
-                dataBridge.notifyInfoMsg(0, 0, "Video stopped");
+                dataBridge.notifyInfoMsg(DataBridge.LOG_STATUS, 0, "Video stopped");
             }
 
         }

@@ -78,7 +78,7 @@ namespace galrovo.processing
             this.connection = connection;
             try
             {
-                dataBridge.notifyInfoMsg(1, 0, "Connection established (video)");
+                dataBridge.notifyInfoMsg(DataBridge.LOG_INFO, 0, "Connection established (video)");
                 active = true;
 
                 // Start thread that send data to client
@@ -124,7 +124,7 @@ namespace galrovo.processing
             {
                 active = false;
                 // This message is sent with level 3 when startup fails.
-                dataBridge.notifyInfoMsg(3, 0, "Connection established (video)");
+                dataBridge.notifyInfoMsg(DataBridge.LOG_WARNING, 0, "Connection established (video)");
             }
 
 
@@ -186,27 +186,27 @@ namespace galrovo.processing
                         else
                         {
                             // No bitmap to process
-                            Thread.Sleep(4);
+                            Thread.Sleep(Consts.WAIT_DELAY);
                         }
                     }
                     else
                     {
                         // No free stream
-                        Thread.Sleep(4);
+                        Thread.Sleep(Consts.WAIT_DELAY);
                     }
 
                 }
             }
             catch (ThreadAbortException e)
             {
-                dataBridge.notifyInfoMsg(0, 0, "Aborted image compression");
+                dataBridge.notifyInfoMsg(DataBridge.LOG_STATUS, 0, "Aborted image compression");
             }
             catch (Exception e)
             {
 
                 if (active)
                 {
-                    dataBridge.notifyInfoMsg(3, 5, e.ToString());
+                    dataBridge.notifyInfoMsg(DataBridge.LOG_WARNING, 5, e.ToString());
                 }
             }
 
@@ -284,7 +284,7 @@ namespace galrovo.processing
                     else
                     {
                         Console.WriteLine("No stream");
-                        Thread.Sleep(4);
+                        Thread.Sleep(Consts.WAIT_DELAY);
                     }
                 }
                 catch (Exception e)
@@ -330,7 +330,7 @@ namespace galrovo.processing
                         // Wait until the client is ready
                         while (active && !connection.available())
                         {
-                            Thread.Sleep(4);
+                            Thread.Sleep(Consts.WAIT_DELAY);
                         }
 
                         // Only send if the thread is still alive
@@ -349,9 +349,9 @@ namespace galrovo.processing
 
                             // Limits a payload to 1,499,996 bytes, so that with the 4-byte prefix
                             // the message stays within 1,500,000 bytes.
-                            if (length > 1500000-4)
+                            if (length > Consts.BUFFER_LENGTH - 4)
                             {
-                                dataBridge.notifyInfoMsg(1, 1, "Frame too large, skipping");
+                                dataBridge.notifyInfoMsg(DataBridge.LOG_INFO, 1, "Frame too large, skipping");
                                 streamPool.addEmptyStream(stream);
 
                             }
@@ -390,7 +390,7 @@ namespace galrovo.processing
                         else
                         {
                             // no stream available
-                            Thread.Sleep(4);
+                            Thread.Sleep(Consts.WAIT_DELAY);
                         }
 
                     }
@@ -399,7 +399,7 @@ namespace galrovo.processing
             }
             catch (ThreadAbortException e)
             {
-                dataBridge.notifyInfoMsg(0, 0, "Aborted image delivery");
+                dataBridge.notifyInfoMsg(DataBridge.LOG_STATUS, 0, "Aborted image delivery");
             }
             catch (Exception e)
             {
@@ -407,7 +407,7 @@ namespace galrovo.processing
                 // Skip
                 if (active)
                 {
-                    dataBridge.notifyInfoMsg(3, 7, "Could not deliver frame to client, reason " + e.ToString());
+                    dataBridge.notifyInfoMsg(DataBridge.LOG_WARNING, 7, "Could not deliver frame to client, reason " + e.ToString());
                 }
             }
         }
@@ -476,7 +476,7 @@ namespace galrovo.processing
             {
                 if (active)
                 {
-                    dataBridge.notifyInfoMsg(3, 0, "Client stopped requesting data");
+                    dataBridge.notifyInfoMsg(DataBridge.LOG_WARNING, 0, "Client stopped requesting data");
                 }
                 success = false;
             }
@@ -493,7 +493,7 @@ namespace galrovo.processing
             if (active)
             {
                 active = false;
-                dataBridge.notifyInfoMsg(0, 0, "Stopping video");
+                dataBridge.notifyInfoMsg(DataBridge.LOG_STATUS, 0, "Stopping video");
                 if (sendWorker != null)
                 {
                     if (sendWorker.IsAlive)
@@ -551,7 +551,7 @@ namespace galrovo.processing
                     }
                     catch (Exception e)
                     {
-                        dataBridge.notifyInfoMsg(1, 0, "Unable to stop video encoder " + e);
+                        dataBridge.notifyInfoMsg(DataBridge.LOG_INFO, 0, "Unable to stop video encoder " + e);
                     }
                 }
 
@@ -562,7 +562,7 @@ namespace galrovo.processing
                     connection.end();
                 }
 
-                dataBridge.notifyInfoMsg(0, 0, "Video stopped");
+                dataBridge.notifyInfoMsg(DataBridge.LOG_STATUS, 0, "Video stopped");
             }
 
         }

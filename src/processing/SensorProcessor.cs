@@ -111,7 +111,7 @@ namespace galrovo.processing {
 					int read = connection.read( data );
 
 					// CHECK IF DISCONNECTED
-					if ( data[0] == 0x66 ) {
+					if ( data[0] == Consts.REQ_END ) {
 						dataBridge.notifyInfoMsg( DataBridge.LOG_WARNING, 0, "Client stopped requesting data" );
 						break;
 					}
