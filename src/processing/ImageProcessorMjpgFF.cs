@@ -30,9 +30,12 @@ namespace galrovo.processing {
 			ffmpegProcess.StartInfo.Arguments = "-i pipe:.bmp -vf scale=1280:720 -an -f mpegts -c:v libx264 tcp://" + settings.ipAddress + ":7778"; 
 			ffmpegProcess.StartInfo.WorkingDirectory = Path.Combine(Environment.CurrentDirectory, "ext");
 			ffmpegProcess.StartInfo.UseShellExecute = false;
+			ffmpegProcess.StartInfo.CreateNoWindow = true;
+			ffmpegProcess.StartInfo.RedirectStandardInput = true;
 			// Stderr must be redirected and drained by writeConsole, otherwise a full stderr pipe
 			// can stall ffmpeg.
-			ffmpegProcess.StartInfo.CreateNoWindow = true;			ffmpegProcess.StartInfo.RedirectStandardInput = true;			ffmpegProcess.StartInfo.RedirectStandardError = true;			ffmpegProcess.Start();
+			ffmpegProcess.StartInfo.RedirectStandardError = true;
+			ffmpegProcess.Start();
 			this.writer = new BinaryWriter( ffmpegProcess.StandardInput.BaseStream );
 			consoleOutput = new Thread( this.writeConsole );
 			consoleOutput.Start();
